@@ -770,7 +770,7 @@ namespace SAP.Net.Http
         {
             CheckIfDisposed();
             async Task<WHttp.HttpResponseMessage> requestTask() => await this.wrappedClient.SendRequestAsync(await requestGenerator.Invoke(), completionOption).AsTask(cancellationToken);
-            return await RequestHelper(requestTask, requestGenerator);
+            return await RequestHelper(requestTask, requestGenerator, completionOption, cancellationToken);
         }
 
         public virtual async Task<WHttp.HttpResponseMessage> SendAsync(Func<WHttp.HttpRequestMessage> requestGenerator, WHttp.HttpCompletionOption completionOption, CancellationToken cancellationToken, HttpProgressDelegate progressDelegate)
@@ -796,7 +796,7 @@ namespace SAP.Net.Http
                 }
                 return await operation.AsTask(cancellationToken);
             }
-            return await RequestHelper(requestTask, requestGenerator);
+            return await RequestHelper(requestTask, requestGenerator, completionOption, cancellationToken);
         }
 
         protected virtual async Task<WHttp.HttpResponseMessage> RequestHelper(Func<Task<WHttp.HttpResponseMessage>> requestTask,
@@ -993,13 +993,12 @@ namespace SAP.Net.Http
 
             if (redirectedRequest.Properties != null && redirectedRequest.Properties.TryGetValue(RedirectPropertyId, out value))
             {
-                // The hop count is at least 1 before it is incremented, so the first counted hop
-                // here gives 2. With MaxAutomaticRedirections set to 3, the request is stopped
-                // once the count reaches 3, even though fewer than three redirects have actually
-                // been followed.
+                // The hop count is at least 1 before it is incremented, so the second redirect
+                // gives 2. The request is stopped only once the count passes
+                // MaxAutomaticRedirections, so exactly that many redirects are followed.
                 int currentHopCount = Math.Max((int)value, 1) + 1;
                 redirectedRequest.Properties[RedirectPropertyId] = currentHopCount;
-                if (currentHopCount >= RedirectBehavior.MaxAutomaticRedirections)
+                if (currentHopCount > RedirectBehavior.MaxAutomaticRedirections)
                 {
                     var ErrorCode = 0;
                     // This builds an HRESULT from a Win32 error code: facility 7 (Win32) with the
@@ -1081,7 +1080,7 @@ namespace SAP.Net.Http
                 return redirectLocation;
             }
             var uri = request.RequestUri;
-            return new UriBuilder(uri.Scheme, uri.Host, uri.Port, redirectLocation.OriginalString).Uri;
+            return new Uri(uri, redirectLocation);
         }
 
 

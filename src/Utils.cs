@@ -1,3 +1,11 @@
+using System;
+using System.Threading.Tasks;
+using Windows.System.Profile;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
+using Windows.Web.Http.Filters;
+
 namespace SAP.Net.Http
 {
     /// <summary>
@@ -82,5 +90,67 @@ namespace SAP.Net.Http
             }
         }
         protected int maxAutomaticRedirections = 5;
+    }
+
+    internal static class Utilities
+    {
+        /// <summary>
+        /// Returns whether the app runs on a phone, that is on the device family Windows.Mobile.
+        /// </summary>
+        public static bool IsWindowsPhone()
+        {
+            return AnalyticsInfo.VersionInfo.DeviceFamily == "Windows.Mobile";
+        }
+
+        /// <summary>
+        /// Deletes the cookies that the app's shared cookie store holds for the address: all of them, or only the
+        /// one named when a name is given.
+        /// </summary>
+        public static void DeleteSharedCookies(Uri uri, string cookieName)
+        {
+            var cookieManager = new HttpBaseProtocolFilter().CookieManager;
+            foreach (var cookie in cookieManager.GetCookies(uri))
+            {
+                if (cookieName == null || cookie.Name == cookieName)
+                {
+                    cookieManager.DeleteCookie(cookie);
+                }
+            }
+        }
+
+        internal static class UIHelper
+        {
+            /// <summary>
+            /// Creates the control and shows it in a dialog on a phone, otherwise in a popup over the window; runs
+            /// afterShown once it is shown, and completes when the dialog is hidden or the popup closes. A full
+            /// screen control is sized to the window.
+            /// </summary>
+            public static async Task ShowUIAsync(Func<Control> createControl, Action afterShown, bool fullScreen)
+            {
+                var control = createControl();
+                if (fullScreen)
+                {
+                    control.Width = Window.Current.Bounds.Width;
+                    control.Height = Window.Current.Bounds.Height;
+                }
+
+                if (IsWindowsPhone())
+                {
+                    var dialog = new ContentDialog { Content = control };
+                    var hidden = dialog.ShowAsync();
+                    afterShown?.Invoke();
+                    await hidden;
+                }
+                else
+                {
+                    var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    var popup = new Popup { Child = control };
+                    popup.Closed += (sender, e) => closed.TrySetResult(true);
+                    popup.IsOpen = true;
+                    afterShown?.Invoke();
+                    await closed.Task;
+                }
+            }
+        }
     }
 }

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Server;
+using Windows.UI.Xaml.Controls;
+using Xunit;
+
+namespace SAP.Net.Http.Tests
+{
+    /// <summary>The server stand-in, started once in-process on a free port.</summary>
+    internal static class StandIn
+    {
+        private static readonly Lazy<StandInServer> server = new Lazy<StandInServer>(() =>
+        {
+            var started = new StandInServer(0, "user", "secret");
+            started.Start();
+            return started;
+        });
+
+        public static Uri At(string pathAndQuery) => new Uri("http://127.0.0.1:" + server.Value.Port + pathAndQuery);
+
+        /// <summary>The elements of a control's tree, as the person at the screen sees them.</summary>
+        public static IEnumerable<object> Walk(object element)
+        {
+            yield return element;
+            var children = element switch
+            {
+                UserControl control => new object[] { control.Content },
+                Panel panel => panel.Children,
+                _ => Enumerable.Empty<object>()
+            };
+            foreach (var descendant in children.Where(c => c != null).SelectMany(Walk)) yield return descendant;
+        }
+    }
+
+    /// <summary>Tests that show UI or set the device family share the process-wide UI stand-in: one at a time.</summary>
+    [CollectionDefinition("UI", DisableParallelization = true)]
+    public class UICollection
+    {
+    }
+}
