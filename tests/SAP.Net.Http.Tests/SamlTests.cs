@@ -56,6 +56,19 @@ namespace SAP.Net.Http.Tests
             };
         }
 
+        /// <summary>Presses back once the first navigation has completed; the request must end cancelled.</summary>
+        private static async Task<bool> PopupOpenWhenBackPressedAsync(HttpClient client)
+        {
+            var popupOpenWhenBackPressed = false;
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Watching(AfterFirstNavigation((shown, control) =>
+            {
+                popupOpenWhenBackPressed = ((Popup)shown).IsOpen;
+                control.SamlAuthControlBackButton.Press();
+            }), () => client.GetAsync(StandIn.At("/saml/protected"))));
+
+            return popupOpenWhenBackPressed;
+        }
+
         [Fact]
         public async Task Tablet_SignInThroughTheWebViewThenTheRequestIsAnswered()
         {
@@ -110,14 +123,7 @@ namespace SAP.Net.Http.Tests
         public async Task FinishParameter_BeatsTheEndpoint_AndBackCancelsAndDeletesTheFinishCookies()
         {
             using var client = Client(finishParameter: "never");
-            var popupOpenWhenBackPressed = false;
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Watching(AfterFirstNavigation((shown, control) =>
-            {
-                popupOpenWhenBackPressed = ((Popup)shown).IsOpen;
-                control.SamlAuthControlBackButton.Press();
-            }), () => client.GetAsync(StandIn.At("/saml/protected"))));
-
-            Assert.True(popupOpenWhenBackPressed);
+            Assert.True(await PopupOpenWhenBackPressedAsync(client));
             Assert.Empty(new HttpBaseProtocolFilter().CookieManager.GetCookies(StandIn.At("/saml/finish")));
         }
 
@@ -125,14 +131,7 @@ namespace SAP.Net.Http.Tests
         public async Task NoAuthLauncher_TheFirstCompletedPageIsNotChecked()
         {
             using var client = Client(noAuthLauncher: true);
-            var popupOpenWhenBackPressed = false;
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Watching(AfterFirstNavigation((shown, control) =>
-            {
-                popupOpenWhenBackPressed = ((Popup)shown).IsOpen;
-                control.SamlAuthControlBackButton.Press();
-            }), () => client.GetAsync(StandIn.At("/saml/protected"))));
-
-            Assert.True(popupOpenWhenBackPressed);
+            Assert.True(await PopupOpenWhenBackPressedAsync(client));
         }
 
         [Fact]
