@@ -21,7 +21,6 @@ namespace Windows.Devices.Sensors
 
     public sealed class SimpleOrientationSensorOrientationChangedEventArgs
     {
-        public SimpleOrientation Orientation { get; }
     }
 
     public sealed class SimpleOrientationSensor

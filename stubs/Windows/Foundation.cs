@@ -139,10 +139,9 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
-    public interface IInputStream : IDisposable
+    public interface IInputStream
     {
     }
 
@@ -155,8 +154,6 @@ namespace Windows.Storage.Streams
         public Buffer(byte[] bytes) => Bytes = bytes;
 
         public byte[] Bytes { get; }
-
-        public uint Length => (uint)Bytes.Length;
     }
 
     internal sealed class InputStream : IInputStream
@@ -164,8 +161,6 @@ namespace Windows.Storage.Streams
         public InputStream(Stream stream) => Stream = stream;
 
         public Stream Stream { get; }
-
-        public void Dispose() => Stream.Dispose();
     }
 }
 
