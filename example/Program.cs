@@ -2,7 +2,6 @@
 // dotnet run --project example -- [--method M] [--data TEXT] [--user U --password P] [--prompt] [--finish URL]
 //                                 [--xcsrf] [--log] [--trace] URL
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SAP.Net.Http;
@@ -76,7 +75,7 @@ public static class Program
     private static void AnswerPrompt(object shown)
     {
         var dialog = shown as ContentDialog;
-        var elements = Walk(dialog != null ? dialog.Content : ((Popup)shown).Child).ToList();
+        var elements = Screen.Walk(dialog != null ? dialog.Content : ((Popup)shown).Child).ToList();
         var userName = elements.OfType<TextBox>().FirstOrDefault();
         if (userName == null) return;
         Console.Write("User name (empty cancels): ");
@@ -92,17 +91,5 @@ public static class Program
         {
             elements.OfType<Button>().First(b => (string)b.Content == (ok ? "OK" : "Cancel")).Press();
         }
-    }
-
-    private static IEnumerable<object> Walk(object element)
-    {
-        yield return element;
-        var children = element switch
-        {
-            UserControl control => new object[] { control.Content },
-            Panel panel => panel.Children,
-            _ => Enumerable.Empty<object>()
-        };
-        foreach (var descendant in children.Where(c => c != null).SelectMany(Walk)) yield return descendant;
     }
 }

@@ -141,6 +141,19 @@ namespace Windows.UI.Xaml
         public static event EventHandler Shown;
 
         internal static void Announce(FrameworkElement shown) => Shown?.Invoke(shown, EventArgs.Empty);
+
+        /// <summary>The elements of a control's tree, as the person at the screen sees them.</summary>
+        public static IEnumerable<object> Walk(object element)
+        {
+            yield return element;
+            var children = element switch
+            {
+                Controls.UserControl control => new object[] { control.Content },
+                Controls.Panel panel => panel.Children,
+                _ => Enumerable.Empty<object>()
+            };
+            foreach (var descendant in children.Where(c => c != null).SelectMany(Walk)) yield return descendant;
+        }
     }
 
     public static class VisualStateManager

@@ -31,14 +31,14 @@ namespace SAP.Net.Http.Tests
 
         private static void Type(object control, string userName, string password)
         {
-            var elements = StandIn.Walk(control).ToList();
+            var elements = Screen.Walk(control).ToList();
             elements.OfType<TextBox>().Single().Text = userName;
             elements.OfType<PasswordBox>().Single().Password = password;
         }
 
         private static void Press(object control, string button)
         {
-            StandIn.Walk(control).OfType<Button>().Single(b => (string)b.Content == button).Press();
+            Screen.Walk(control).OfType<Button>().Single(b => (string)b.Content == button).Press();
         }
 
         [Fact]

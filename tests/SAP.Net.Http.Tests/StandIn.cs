@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Server;
-using Windows.UI.Xaml.Controls;
 using Xunit;
 
 namespace SAP.Net.Http.Tests
@@ -18,19 +15,6 @@ namespace SAP.Net.Http.Tests
         });
 
         public static Uri At(string pathAndQuery) => new Uri("http://127.0.0.1:" + server.Value.Port + pathAndQuery);
-
-        /// <summary>The elements of a control's tree, as the person at the screen sees them.</summary>
-        public static IEnumerable<object> Walk(object element)
-        {
-            yield return element;
-            var children = element switch
-            {
-                UserControl control => new object[] { control.Content },
-                Panel panel => panel.Children,
-                _ => Enumerable.Empty<object>()
-            };
-            foreach (var descendant in children.Where(c => c != null).SelectMany(Walk)) yield return descendant;
-        }
     }
 
     /// <summary>Tests that show UI or set the device family share the process-wide UI stand-in: one at a time.</summary>
