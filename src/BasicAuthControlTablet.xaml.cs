@@ -48,7 +48,7 @@ namespace SAP.Net.Http
             IStorageFile accountPic = UserInformation.GetAccountPicture(AccountPictureKind.SmallImage);
             if (accountPic != null)
             {
-                IRandomAccessStream accountPicStream = await accountPic.OpenAsync(FileAccessMode.Read);
+                using IRandomAccessStream accountPicStream = await accountPic.OpenAsync(FileAccessMode.Read);
                 BitmapImage bmp = new BitmapImage();
                 await bmp.SetSourceAsync(accountPicStream);
 

@@ -1278,6 +1278,14 @@ namespace SAP.Net.Http
                 return;
             }
 
+            // A protocol filter passed in directly is handled like one found inside a wrapper.
+            if (handler is WHttp.Filters.HttpBaseProtocolFilter directFilter)
+            {
+                this.RedirectBehavior.AllowAutoRedirect = directFilter.AllowAutoRedirect;
+                directFilter.AllowAutoRedirect = false;
+                return;
+            }
+
             // Reflection walks private fields typed as IHttpFilter to find a nested
             // HttpBaseProtocolFilter. Only fields declared with exactly that type are followed.
             var fields = handler.GetType().GetRuntimeFields().Where(f => f.FieldType == typeof(IHttpFilter));

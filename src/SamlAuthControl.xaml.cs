@@ -79,12 +79,12 @@ namespace SAP.Net.Http
         {
             if (response == null)
             {
-                throw new ArgumentNullException("The parameter cannot be null.", "response");
+                throw new ArgumentNullException("response", "The parameter cannot be null.");
             }
 
             if (samlAuthenticationProperties == null)
             {
-                throw new ArgumentNullException("The parameter cannot be null.", "samlAuthenticationProperties");
+                throw new ArgumentNullException("samlAuthenticationProperties", "The parameter cannot be null.");
             }
 
             this.samlAuthenticationProperties = samlAuthenticationProperties;
@@ -123,7 +123,8 @@ namespace SAP.Net.Http
             {
                 authenticationMethod = true;
             }
-            else if (samlAuthenticationProperties.SamlFinishEndpointParameter != null && args.Uri.AbsoluteUri.IndexOf("?" + samlAuthenticationProperties.SamlFinishEndpointParameter + "=") > -1)
+            else if (samlAuthenticationProperties.SamlFinishEndpointParameter != null && (args.Uri.AbsoluteUri.IndexOf("?" + samlAuthenticationProperties.SamlFinishEndpointParameter + "=") > -1
+              || args.Uri.AbsoluteUri.IndexOf("&" + samlAuthenticationProperties.SamlFinishEndpointParameter + "=") > -1))
             {
                 authenticationMethod = true;
             }

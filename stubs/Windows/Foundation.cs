@@ -145,7 +145,7 @@ namespace Windows.Storage.Streams
     {
     }
 
-    public interface IRandomAccessStream : IInputStream
+    public interface IRandomAccessStream : IInputStream, IDisposable
     {
     }
 

@@ -119,12 +119,13 @@ namespace SAP.Net.Http.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public async Task Redirects_AWrappedProtocolFiltersSettingMovesIntoRedirectBehavior(bool allowAutoRedirect)
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        [InlineData(true, false)]
+        public async Task Redirects_AProtocolFiltersSettingMovesIntoRedirectBehavior(bool allowAutoRedirect, bool wrapped)
         {
             var protocolFilter = new HttpBaseProtocolFilter { AllowAutoRedirect = allowAutoRedirect };
-            using var client = new HttpClient(new WrappingFilter(protocolFilter));
+            using var client = new HttpClient(wrapped ? new WrappingFilter(protocolFilter) : protocolFilter);
 
             Assert.Equal(allowAutoRedirect, client.RedirectBehavior.AllowAutoRedirect);
             Assert.False(protocolFilter.AllowAutoRedirect);

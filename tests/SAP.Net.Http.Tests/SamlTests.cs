@@ -108,15 +108,18 @@ namespace SAP.Net.Http.Tests
             Assert.Equal(0, shows);
         }
 
-        [Fact]
-        public async Task FinishParameter_FinishesOnTheFirstAddressThatCarriesIt()
+        [Theory]
+        [InlineData("/saml/redirect?done=1")]
+        [InlineData("/saml/redirect?from=0&done=1")]
+        public async Task FinishParameter_FinishesOnTheFirstAddressThatCarriesIt(string page)
         {
             using var client = Client(finishEndpoint: null, finishParameter: "done");
             Popup popup = null;
-            var body = await Watching(shown => popup = (Popup)shown, () => client.GetStringAsync(StandIn.At("/saml/redirect?done=1")));
+            // A finish address that is never recognised leaves the window open: fail instead of waiting on.
+            var body = await Watching(shown => popup = (Popup)shown, () => client.GetStringAsync(StandIn.At(page)).WaitAsync(TimeSpan.FromSeconds(30)));
 
             Assert.Equal("protected content", body);
-            Assert.Equal(StandIn.At("/saml/redirect?done=1"), ((SamlAuthControl)popup.Child).TargetUri);
+            Assert.Equal(StandIn.At(page), ((SamlAuthControl)popup.Child).TargetUri);
         }
 
         [Fact]
