@@ -930,12 +930,10 @@ namespace SAP.Net.Http
             // Credentials are sent only in reply to a 401 that offers the Basic scheme. The
             // request is rebuilt from the generator rather than resent, because a sent request
             // message cannot be sent again.
-            if (((int)response.StatusCode == 401) && response.Headers.WwwAuthenticate != null &&
+            if ((response.StatusCode == HttpStatusCode.Unauthorized) && response.Headers.WwwAuthenticate != null &&
                 response.Headers.WwwAuthenticate.FirstOrDefault(hv => hv.Scheme?.ToLower() == "basic") != null &&
                 PasswordCredential != null)
             {
-                WHttp.HttpResponseMessage resultResponse = null;
-
                 // The Basic credential is base64 of the UTF-8 bytes of "user:password". For
                 // example, "a:b" encodes as "YTpi".
                 var base64Credentials = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(PasswordCredential.UserName + ":" + PasswordCredential.Password));
@@ -943,13 +941,12 @@ namespace SAP.Net.Http
                 redirectedRequest.Headers.Authorization = new HttpCredentialsHeaderValue("Basic", base64Credentials);
                 if (cancellationToken.HasValue)
                 {
-                    resultResponse = await this.wrappedClient.SendRequestAsync(redirectedRequest).AsTask(cancellationToken: cancellationToken.Value);
+                    response = await this.wrappedClient.SendRequestAsync(redirectedRequest).AsTask(cancellationToken: cancellationToken.Value);
                 }
                 else
                 {
-                    resultResponse = await this.wrappedClient.SendRequestAsync(redirectedRequest);
+                    response = await this.wrappedClient.SendRequestAsync(redirectedRequest);
                 }
-                response = resultResponse;
 
                 if (cancellationToken.HasValue)
                 {
@@ -1000,12 +997,11 @@ namespace SAP.Net.Http
                 redirectedRequest.Properties[RedirectPropertyId] = currentHopCount;
                 if (currentHopCount > RedirectBehavior.MaxAutomaticRedirections)
                 {
-                    var ErrorCode = 0;
                     // This builds an HRESULT from a Win32 error code: facility 7 (Win32) with the
                     // failure bit set, ORed with 12156. The unchecked cast is required because
-                    // 0x80070000 does not fit in a signed int.
-                    ErrorCode = unchecked((int)(0x80070000 | Win32ErrorHttpRedirectFailed));
-                    throw new HttpRequestException(ErrorHelper.HResultToString(ErrorCode), null, ErrorCode);
+                    // the result does not fit in a signed int.
+                    var errorCode = unchecked((int)(NativeHelper.WIN32_ERROR_CODE_CATEGORY | Win32ErrorHttpRedirectFailed));
+                    throw new HttpRequestException(ErrorHelper.HResultToString(errorCode), null, errorCode);
                 }
             }
             else
@@ -1045,7 +1041,7 @@ namespace SAP.Net.Http
         private async Task<WHttp.HttpRequestMessage> CreateRedirectedRequestMessage(
                             Func<Task<WHttp.HttpRequestMessage>> requestGenerator, WHttp.HttpResponseMessage response)
         {
-            var requestMessage = await requestGenerator() as WHttp.HttpRequestMessage;
+            var requestMessage = await requestGenerator();
             requestMessage.RequestUri = CreateRedirectUri(requestMessage, response.Headers.Location);
 
             object value;
@@ -1096,8 +1092,7 @@ namespace SAP.Net.Http
             // A query containing "SAMLRequest=" is taken to mean the request was redirected to an
             // identity provider. This is the redirect binding, and it is handled no matter what
             // the status code is.
-            bool shouldHandleSamlRequests = !string.IsNullOrEmpty(response.RequestMessage.RequestUri.Query) && response.RequestMessage.RequestUri.Query.Contains("SAMLRequest=");
-            bool isRedirectBinding = shouldHandleSamlRequests;
+            bool isRedirectBinding = !string.IsNullOrEmpty(response.RequestMessage.RequestUri.Query) && response.RequestMessage.RequestUri.Query.Contains("SAMLRequest=");
             // SAML2 WebSSO invisible authentication check
             if ((response.IsSuccessStatusCode && response.Content.Headers.ContentType != null && response.Content.Headers.ContentType.MediaType == "text/html") || isRedirectBinding)
             {
@@ -1131,8 +1126,6 @@ namespace SAP.Net.Http
 
                     if (formNode != null && formNode.Attributes.ContainsKey("action"))
                     {
-                        var value = formNode.Attributes["action"];
-
                         HtmlStripper.HtmlNode samlRequestValueNode = formNode.FirstOrDefault("input", "name", "SAMLRequest", StringComparison.OrdinalIgnoreCase);
 
                         isValidSamlRequest = samlRequestValueNode != null;
@@ -1185,14 +1178,12 @@ namespace SAP.Net.Http
             if (cancellationToken.HasValue)
             {
                 var redirectedRequest = await requestGenerator();
-                HttpResponseMessage resultResponse = await this.wrappedClient.SendRequestAsync(redirectedRequest).AsTask(cancellationToken.Value);
-                response = resultResponse;
+                response = await this.wrappedClient.SendRequestAsync(redirectedRequest).AsTask(cancellationToken.Value);
             }
             else
             {
                 var redirectedRequest = await requestGenerator();
-                HttpResponseMessage resultResponse = await this.wrappedClient.SendRequestAsync(redirectedRequest);
-                response = resultResponse;
+                response = await this.wrappedClient.SendRequestAsync(redirectedRequest);
             }
 
             return response;
@@ -1293,10 +1284,9 @@ namespace SAP.Net.Http
             foreach (var field in fields)
             {
                 var innerHandler = field.GetValue(handler);
-                if (innerHandler is WHttp.Filters.HttpBaseProtocolFilter)
+                if (innerHandler is WHttp.Filters.HttpBaseProtocolFilter protocolFilter)
                 {
                     // Disable automatic redirects for redirecting manually
-                    var protocolFilter = innerHandler as WHttp.Filters.HttpBaseProtocolFilter;
                     // The caller's redirect preference moves into RedirectBehavior before the
                     // filter's own flag is cleared, so the choice is kept and is now applied
                     // manually. The search stops at the first protocol filter found.

@@ -27,7 +27,7 @@ namespace SAP.Net.Http
 
             // Prefers a code wrapped in the Win32 facility, then accepts the low 16 bits from the
             // internal and HTTP facilities.
-            int win32ErrorCode = (int)ErrorHelper.HResultToWin32ErrorCode(hresult);
+            int win32ErrorCode = ErrorHelper.HResultToWin32ErrorCode(hresult);
             if (win32ErrorCode == 0)
             {
                 // The 0x7FF0000 mask reads the 11-bit facility field. For example, 0x80190194
