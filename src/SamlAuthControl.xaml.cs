@@ -114,23 +114,23 @@ namespace SAP.Net.Http
                 return;
             }
 
-            bool authenticationMethod = false;
+            bool isFinishAddress = false;
 
             // A configured finish parameter takes precedence: an exact match on the finish
             // endpoint is only used when no parameter is set.
             if (samlAuthenticationProperties != null && samlAuthenticationProperties.SamlFinishEndpointParameter == null && samlAuthenticationProperties.SamlFinishEndpoint != null
               && args.Uri.AbsoluteUri == samlAuthenticationProperties.SamlFinishEndpoint.AbsoluteUri)
             {
-                authenticationMethod = true;
+                isFinishAddress = true;
             }
             else if (samlAuthenticationProperties.SamlFinishEndpointParameter != null && (args.Uri.AbsoluteUri.IndexOf("?" + samlAuthenticationProperties.SamlFinishEndpointParameter + "=") > -1
               || args.Uri.AbsoluteUri.IndexOf("&" + samlAuthenticationProperties.SamlFinishEndpointParameter + "=") > -1))
             {
-                authenticationMethod = true;
+                isFinishAddress = true;
             }
 
 
-            if (authenticationMethod)
+            if (isFinishAddress)
             {
                 IsCanceled = false;
                 // TargetUri becomes the address that actually finished the login, including its
@@ -241,8 +241,7 @@ namespace SAP.Net.Http
                 if(rootWindow != null )
                 {
                     rootWindow.IsSecondaryButtonEnabled = true;
-                    string cancelString = ResourceLoader.GetForCurrentView("SAP.Net.Http/Resources").GetString("cancelButton");
-                    rootWindow.SecondaryButtonText = cancelString;
+                    rootWindow.SecondaryButtonText = ResourceLoader.GetForCurrentView("SAP.Net.Http/Resources").GetString("cancelButton");
                 }
 
             }
