@@ -71,18 +71,18 @@ namespace SAP.Net.Http
                     // values without spaces around '=' parse.
                     var nextValueDelimiter = rawTag.Substring(equalCharIndex + 1, 1)[0];
 
-                    var nextSingleTickCharIndex = rawTag.IndexOf(nextValueDelimiter, equalCharIndex + 2);
-                    if (nextSingleTickCharIndex < 0)
+                    var nextValueDelimiterIndex = rawTag.IndexOf(nextValueDelimiter, equalCharIndex + 2);
+                    if (nextValueDelimiterIndex < 0)
                     {
                         throw new Exception("invalid html content");
                     }
 
-                    var value = rawTag.Substring(equalCharIndex + 2, nextSingleTickCharIndex - equalCharIndex - 2);
+                    var value = rawTag.Substring(equalCharIndex + 2, nextValueDelimiterIndex - equalCharIndex - 2);
                     // Keys are lower-cased and values are HTML-decoded. A repeated attribute name
                     // throws from Dictionary.Add.
                     attributes.Add(key.ToLower(), WebUtility.HtmlDecode(value));
 
-                    parseIndex = nextSingleTickCharIndex + 1;
+                    parseIndex = nextValueDelimiterIndex + 1;
 
                     equalCharIndex = rawTag.IndexOf('=', parseIndex);
                 }
@@ -259,10 +259,7 @@ namespace SAP.Net.Http
                         //if this node doesn't have any child, create the child list
                         if (node.children == null)
                         {
-                            // stack.Peek() returns the same node as node here, so the child list
-                            // is created on the current parent.
-                            var parent = stack.Peek();
-                            parent.children = new List<HtmlNode> { htmlTag };
+                            node.children = new List<HtmlNode> { htmlTag };
                         }
                         else
                         {
